@@ -238,7 +238,19 @@ namespace RestrictCharConfig
             if (_root != null)
             {
                 root = _root;
+                // Clear only detaches the old controls. Dispose them and the fonts made for them,
+                // or each rebuild leaves their window and GDI handles behind.
+                List<Control> oldControls = new List<Control>();
+                foreach (Control c in root.Controls) oldControls.Add(c);
+                List<Font> oldFonts = new List<Font>();
+                for (int i = 0; i < oldControls.Count; i++)
+                {
+                    if (oldControls[i].Font != Font) oldFonts.Add(oldControls[i].Font);
+                    foreach (Control c in oldControls[i].Controls) oldControls.Add(c);
+                }
                 root.Controls.Clear();
+                foreach (Control c in oldControls) c.Dispose();
+                foreach (Font f in oldFonts) f.Dispose();
             }
             else
             {

@@ -311,6 +311,7 @@ namespace RestrictCharConfig.Tests
             Application.DoEvents();
 
             Assert.Empty(Tree(_form).OfType<CheckBox>().Intersect(before));
+            Assert.All(before, c => Assert.True(c.IsDisposed));
             Assert.Equal(Range(0, 19), Ids(CharDuel));
             Assert.Equal(Sorted(3, 30), Ids(CharDeathmatch));
             Assert.Equal(Sorted(47), Ids(WeaponAssassin));
