@@ -425,7 +425,7 @@ namespace RestrictCharConfig
 
             int px = PAD / 2;
             int py = PAD / 2;
-            int pySmallBtn = PAD / 2;
+            int gap = PAD / 2;
 
             // Width inside the sub-panel's padding. Every row below is laid out against it.
             int pw = pnl.ClientSize.Width - 2 * (PAD / 2);
@@ -443,7 +443,7 @@ namespace RestrictCharConfig
             rowH = Math.Max(rowH + 4, 24);
 
             // Buttons are placed right to left, starting from this edge.
-            int panelRight = pw - pySmallBtn;
+            int panelRight = pw - gap;
 
             // 标题
             Label lbl = new Label();
@@ -454,7 +454,7 @@ namespace RestrictCharConfig
             lbl.MaximumSize = new Size(pw - 2 * px, 0);
             lbl.AutoSize = true;
             pnl.Controls.Add(lbl);
-            py += lbl.Height + pySmallBtn / 2;
+            py += lbl.Height + gap / 2;
 
             // 按钮行（从右往左排列）
             int bx, bWhole;
@@ -463,28 +463,28 @@ namespace RestrictCharConfig
             btnMod.Location = new Point(bx, bWhole);
             btnMod.Size = new Size(btnW, rowH);
             pnl.Controls.Add(btnMod);
-            bx -= btnW + pySmallBtn;
+            bx -= btnW + gap;
             btnClassic.Location = new Point(bx, bWhole);
             btnClassic.Size = new Size(btnW, rowH);
             pnl.Controls.Add(btnClassic);
-            bx -= btnW + pySmallBtn;
+            bx -= btnW + gap;
             btnNone.Location = new Point(bx, bWhole);
             btnNone.Size = new Size(btnW, rowH);
             pnl.Controls.Add(btnNone);
-            bx -= btnW + pySmallBtn;
+            bx -= btnW + gap;
             btnAll.Location = new Point(bx, bWhole);
             btnAll.Size = new Size(btnW, rowH);
             pnl.Controls.Add(btnAll);
 
-            py += rowH + pySmallBtn;
+            py += rowH + gap;
 
             // 角色 CheckBox 网格, colsChar 列
-            int colW = 20;
+            int classicCount = 20;
             // Checkbox width is measured from a long sample label plus 24px for the check glyph.
             // It shrinks to an even share of the width only when that share is still over 60px.
             Size charTextSize = TextRenderer.MeasureText("孟星魂巴黎世家(37)", Font);
-            int cbW = Math.Max(charTextSize.Width + 24, (pw - 2 * px - pySmallBtn * (colsChar - 1)) / colsChar);
-            int cbFit = (pw - 2 * px - pySmallBtn * (colsChar - 1)) / colsChar;
+            int cbW = Math.Max(charTextSize.Width + 24, (pw - 2 * px - gap * (colsChar - 1)) / colsChar);
+            int cbFit = (pw - 2 * px - gap * (colsChar - 1)) / colsChar;
             if (cbW > cbFit && cbFit > 60) cbW = cbFit;
             int cbH = charTextSize.Height + 8;
             outBoxes = new CheckBox[CharDefs.Length];
@@ -492,7 +492,7 @@ namespace RestrictCharConfig
             // The first 20 entries of CharDefs (ids 0–19) form the classic block. The MOD block
             // starts at index 20. This split also drives the 仅经典 and 仅MOD buttons and
             // ApplyDefaults, so all of them rely on the table keeping this order.
-            for (int i = 0; i < colW; i++)
+            for (int i = 0; i < classicCount; i++)
             {
                 int r = i / colsChar;
                 int c = i % colsChar;
@@ -500,12 +500,12 @@ namespace RestrictCharConfig
                 string name = (string)CharDefs[i][1];
                 CheckBox cb = MakeCheckBox(
                     string.Format("{0}({1})", name, v),
-                    v, px + c * (cbW + pySmallBtn), py + r * cbH, cbW);
+                    v, px + c * (cbW + gap), py + r * cbH, cbW);
                 outBoxes[i] = cb;
                 pnl.Controls.Add(cb);
             }
             // Number of rows, rounded up. With 20 entries in 2 columns that is 10 rows.
-            py += ((colW + colsChar - 1) / colsChar) * cbH + pySmallBtn / 2;
+            py += ((classicCount + colsChar - 1) / colsChar) * cbH + gap / 2;
 
             Label lbl2 = new Label();
             lbl2.Text = "── MOD (20~38) ──";
@@ -515,23 +515,23 @@ namespace RestrictCharConfig
             lbl2.MaximumSize = new Size(pw - 2 * px, 0);
             lbl2.AutoSize = true;
             pnl.Controls.Add(lbl2);
-            py += lbl2.Height + pySmallBtn / 2;
+            py += lbl2.Height + gap / 2;
 
-            for (int i = colW; i < CharDefs.Length; i++)
+            for (int i = classicCount; i < CharDefs.Length; i++)
             {
-                int r = (i - colW) / colsChar;
-                int c = (i - colW) % colsChar;
+                int r = (i - classicCount) / colsChar;
+                int c = (i - classicCount) % colsChar;
                 int v = (int)CharDefs[i][0];
                 string name = (string)CharDefs[i][1];
                 CheckBox cb = MakeCheckBox(
                     string.Format("{0}({1})", name, v),
-                    v, px + c * (cbW + pySmallBtn), py + r * cbH, cbW);
+                    v, px + c * (cbW + gap), py + r * cbH, cbW);
                 cb.ForeColor = Color.FromArgb(90, 70, 140);
                 outBoxes[i] = cb;
                 pnl.Controls.Add(cb);
             }
             // The MOD block rounds its rows up the same way: 19 entries in 2 columns take 10 rows.
-            int rows2 = ((CharDefs.Length - colW) + colsChar - 1) / colsChar;
+            int rows2 = ((CharDefs.Length - classicCount) + colsChar - 1) / colsChar;
             py += rows2 * cbH;
 
             RegisterSubHandlers(btnAll, btnNone, btnClassic, btnMod, outBoxes);
@@ -566,16 +566,16 @@ namespace RestrictCharConfig
             py += lbl.Height + PAD / 2;
 
             // 三组并排
-            int pySmallBtn = PAD / 2;
+            int gap = PAD / 2;
             // Split the inner width into three equal columns with two gaps between them. For
             // example, an inner width of 1390 with a 5px gap gives (1390−10)/3 = 460.
-            int subW0 = (pnl.ClientSize.Width - 2 * px - 2 * pySmallBtn) / 3;
+            int subW = (pnl.ClientSize.Width - 2 * px - 2 * gap) / 3;
 
-            int h = BuildCharSubPanel(pnl, px, py, subW0,
+            int h = BuildCharSubPanel(pnl, px, py, subW,
                 "【盟主模式(混战)】允许角色", Color.FromArgb(20, 80, 160), 2, out _charDuelCheckBoxes);
-            int h2 = BuildCharSubPanel(pnl, px + subW0 + pySmallBtn, py, subW0,
+            int h2 = BuildCharSubPanel(pnl, px + subW + gap, py, subW,
                 "【暗杀模式】允许角色", Color.FromArgb(160, 40, 40), 2, out _charAssassinCheckBoxes);
-            int h3 = BuildCharSubPanel(pnl, px + 2 * (subW0 + pySmallBtn), py, subW0,
+            int h3 = BuildCharSubPanel(pnl, px + 2 * (subW + gap), py, subW,
                 "【死斗模式】允许角色", Color.FromArgb(170, 100, 10), 2, out _charDeathmatchCheckBoxes);
 
             // The three sub-panels share one row, and its height is the tallest of them.
@@ -609,14 +609,14 @@ namespace RestrictCharConfig
             py += lbl.Height + PAD / 2;
 
             // 三组并排(每组 12 种武器, 变体编号 1~59)
-            int pySmallBtn = PAD / 2;
-            int subW0 = (pnl.ClientSize.Width - 2 * px - 2 * pySmallBtn) / 3;
+            int gap = PAD / 2;
+            int subW = (pnl.ClientSize.Width - 2 * px - 2 * gap) / 3;
 
-            int h = BuildWeaponSubPanel(pnl, px, py, subW0,
+            int h = BuildWeaponSubPanel(pnl, px, py, subW,
                 "【盟主模式(混战)】允许武器", Color.FromArgb(20, 80, 160), out _weaponDuelCheckBoxes);
-            int h2 = BuildWeaponSubPanel(pnl, px + subW0 + pySmallBtn, py, subW0,
+            int h2 = BuildWeaponSubPanel(pnl, px + subW + gap, py, subW,
                 "【暗杀模式】允许武器", Color.FromArgb(160, 40, 40), out _weaponAssassinCheckBoxes);
-            int h3 = BuildWeaponSubPanel(pnl, px + 2 * (subW0 + pySmallBtn), py, subW0,
+            int h3 = BuildWeaponSubPanel(pnl, px + 2 * (subW + gap), py, subW,
                 "【死斗模式】允许武器", Color.FromArgb(170, 100, 10), out _weaponDeathmatchCheckBoxes);
 
             py += Math.Max(h, Math.Max(h2, h3));
@@ -639,7 +639,7 @@ namespace RestrictCharConfig
 
             int px = PAD / 2;
             int py = PAD / 2;
-            int pySmallBtn = PAD / 2;
+            int gap = PAD / 2;
 
             int pw = pnl.ClientSize.Width - 2 * (PAD / 2);
 
@@ -654,7 +654,7 @@ namespace RestrictCharConfig
             foreach (Size sz in btnSizes) rowH = Math.Max(rowH, sz.Height);
             rowH = Math.Max(rowH + 4, 24);
 
-            int panelRight = pw - pySmallBtn;
+            int panelRight = pw - gap;
 
             Label lbl = new Label();
             lbl.Text = title;
@@ -664,27 +664,27 @@ namespace RestrictCharConfig
             lbl.MaximumSize = new Size(pw - 2 * px, 0);
             lbl.AutoSize = true;
             pnl.Controls.Add(lbl);
-            py += lbl.Height + pySmallBtn / 2;
+            py += lbl.Height + gap / 2;
 
             int bx = panelRight - btnW;
             int bWhole = py;
             btnMelee.Location = new Point(bx, bWhole);
             btnMelee.Size = new Size(btnW, rowH);
             pnl.Controls.Add(btnMelee);
-            bx -= btnW + pySmallBtn;
+            bx -= btnW + gap;
             btnBase.Location = new Point(bx, bWhole);
             btnBase.Size = new Size(btnW, rowH);
             pnl.Controls.Add(btnBase);
-            bx -= btnW + pySmallBtn;
+            bx -= btnW + gap;
             btnNone.Location = new Point(bx, bWhole);
             btnNone.Size = new Size(btnW, rowH);
             pnl.Controls.Add(btnNone);
-            bx -= btnW + pySmallBtn;
+            bx -= btnW + gap;
             btnAll.Location = new Point(bx, bWhole);
             btnAll.Size = new Size(btnW, rowH);
             pnl.Controls.Add(btnAll);
 
-            py += rowH + pySmallBtn;
+            py += rowH + gap;
 
             // 每行一个武器名后跟其全部变体编号 (飞镖 => 1,10,19,28,37,46)
             int total = 0;
@@ -713,7 +713,7 @@ namespace RestrictCharConfig
                 rowLbl.Size = new Size(labelW, cbH);
                 pnl.Controls.Add(rowLbl);
 
-                int cbX = px + labelW + pySmallBtn / 2;
+                int cbX = px + labelW + gap / 2;
                 for (int j = 0; j < variants.Length; j++)
                 {
                     int v = variants[j];
@@ -729,7 +729,7 @@ namespace RestrictCharConfig
                 }
                 py += cbH + 2;
             }
-            py += pySmallBtn / 2;
+            py += gap / 2;
 
             RegisterWeaponSubHandlers(btnAll, btnNone, btnBase, btnMelee, outBoxes);
 
