@@ -457,22 +457,20 @@ namespace RestrictCharConfig
             py += lbl.Height + gap / 2;
 
             // 按钮行（从右往左排列）
-            int bx, bWhole;
-            bx = panelRight - btnW;
-            bWhole = py;
-            btnMod.Location = new Point(bx, bWhole);
+            int bx = panelRight - btnW;
+            btnMod.Location = new Point(bx, py);
             btnMod.Size = new Size(btnW, rowH);
             pnl.Controls.Add(btnMod);
             bx -= btnW + gap;
-            btnClassic.Location = new Point(bx, bWhole);
+            btnClassic.Location = new Point(bx, py);
             btnClassic.Size = new Size(btnW, rowH);
             pnl.Controls.Add(btnClassic);
             bx -= btnW + gap;
-            btnNone.Location = new Point(bx, bWhole);
+            btnNone.Location = new Point(bx, py);
             btnNone.Size = new Size(btnW, rowH);
             pnl.Controls.Add(btnNone);
             bx -= btnW + gap;
-            btnAll.Location = new Point(bx, bWhole);
+            btnAll.Location = new Point(bx, py);
             btnAll.Size = new Size(btnW, rowH);
             pnl.Controls.Add(btnAll);
 
@@ -667,20 +665,19 @@ namespace RestrictCharConfig
             py += lbl.Height + gap / 2;
 
             int bx = panelRight - btnW;
-            int bWhole = py;
-            btnMelee.Location = new Point(bx, bWhole);
+            btnMelee.Location = new Point(bx, py);
             btnMelee.Size = new Size(btnW, rowH);
             pnl.Controls.Add(btnMelee);
             bx -= btnW + gap;
-            btnBase.Location = new Point(bx, bWhole);
+            btnBase.Location = new Point(bx, py);
             btnBase.Size = new Size(btnW, rowH);
             pnl.Controls.Add(btnBase);
             bx -= btnW + gap;
-            btnNone.Location = new Point(bx, bWhole);
+            btnNone.Location = new Point(bx, py);
             btnNone.Size = new Size(btnW, rowH);
             pnl.Controls.Add(btnNone);
             bx -= btnW + gap;
-            btnAll.Location = new Point(bx, bWhole);
+            btnAll.Location = new Point(bx, py);
             btnAll.Size = new Size(btnW, rowH);
             pnl.Controls.Add(btnAll);
 
@@ -698,7 +695,7 @@ namespace RestrictCharConfig
             int labelW = TextRenderer.MeasureText("乾坤刀", Font).Width + 14;
 
             int ci = 0;
-            Color rowBg = Color.FromArgb(110, 110, 120);
+            Color variantColor = Color.FromArgb(110, 110, 120);
             for (int grp = 0; grp < WeaponGroups.Length; grp++)
             {
                 int baseId = (int)WeaponGroups[grp][0];
@@ -722,7 +719,7 @@ namespace RestrictCharConfig
                     // The base id of each group (its first column in WeaponGroups) is shown in
                     // bold, and the other variants are greyed.
                     if (v == baseId) cb.Font = new Font(Font.FontFamily, Font.Size, FontStyle.Bold);
-                    else cb.ForeColor = rowBg;
+                    else cb.ForeColor = variantColor;
                     outBoxes[ci++] = cb;
                     pnl.Controls.Add(cb);
                     cbX += cbW;
@@ -760,7 +757,7 @@ namespace RestrictCharConfig
             pnl.Controls.Add(lbl);
             py += lbl.Height + PAD / 2;
 
-            Size rbSize = TextRenderer.MeasureText("盟主模式(混战): 允许重复选择同一角色         (不勾=禁止, 盟主模式必须选不同角色)", Font);
+            Size ruleTextSize = TextRenderer.MeasureText("盟主模式(混战): 允许重复选择同一角色         (不勾=禁止, 盟主模式必须选不同角色)", Font);
             int indent = px + PAD / 2;
 
             _chkSameTeamDup = MakeRuleCB("暗杀/死斗模式: 同队伍允许重复选择同一角色   (不勾 = 禁止, 即同队伍不能选相同角色)", indent, py);
@@ -814,7 +811,7 @@ namespace RestrictCharConfig
             _numKickDelay.Font = Font;
             int kickX = indent + lblKick.Width + PAD / 2;
             _numKickDelay.Location = new Point(kickX, py - 2);
-            _numKickDelay.Size = new Size(90, rbSize.Height);
+            _numKickDelay.Size = new Size(90, ruleTextSize.Height);
             pnl.Controls.Add(_numKickDelay);
 
             Label lblKickUnit = new Label();
@@ -824,7 +821,7 @@ namespace RestrictCharConfig
             lblKickUnit.AutoSize = true;
             pnl.Controls.Add(lblKickUnit);
 
-            py += Math.Max(rbSize.Height, Math.Max(lblKick.Height, lblKickUnit.Height)) + PAD / 4;
+            py += Math.Max(ruleTextSize.Height, Math.Max(lblKick.Height, lblKickUnit.Height)) + PAD / 4;
 
             Label lblHint = new Label();
             lblHint.Text = "(0 = 立即踢出, 范围 0 ~ 300 秒; F9手动立即踢不受此延迟影响, 不发公告)";
