@@ -532,7 +532,7 @@ namespace RestrictCharConfig
             int rows2 = ((CharDefs.Length - classicCount) + colsChar - 1) / colsChar;
             py += rows2 * cbH;
 
-            RegisterSubHandlers(btnAll, btnNone, btnClassic, btnMod, outBoxes);
+            RegisterCharSubHandlers(btnAll, btnNone, btnClassic, btnMod, outBoxes);
 
             // Return only this sub-panel's height. The caller uses the tallest of the three to
             // size the row.
@@ -934,7 +934,7 @@ namespace RestrictCharConfig
         }
 
         // ==================== 子面板 "全选/全不选/预设" 按钮的绑定逻辑 ====================
-        private void RegisterSubHandlers(Button btnAll, Button btnNone, Button btnClassic, Button btnMod, CheckBox[] boxes)
+        private void RegisterCharSubHandlers(Button btnAll, Button btnNone, Button btnClassic, Button btnMod, CheckBox[] boxes)
         {
             btnAll.Click += delegate { SetAllBoxes(boxes, true); };
             btnNone.Click += delegate { SetAllBoxes(boxes, false); };
@@ -1027,10 +1027,9 @@ namespace RestrictCharConfig
             get
             {
                 // 使用程序所在目录
-                string dir = AppDomain.CurrentDomain.BaseDirectory;
                 // The path comes from the program's base directory, not the working directory, so
                 // the file always sits beside the executable.
-                return Path.Combine(dir, "RoomRule.ini");
+                return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RoomRule.ini");
             }
         }
 
